@@ -145,7 +145,8 @@ namespace VolumetricExplosionFX.Core
 		None,
 		Surface,
 		LowAir,
-		HighAir
+		HighAir,
+		Ground
 	}
 	public struct NukeFrame
 	{

@@ -159,7 +159,7 @@ namespace VolumetricExplosionFX.Core
             }
             return new WarheadInfo
             {
-                Kind = tnt < 80.0 ? WarheadKind.Hazard : WarheadKind.HeEquivalent,
+                Kind = tnt < 80.0 ? WarheadKind.HighExplosive : WarheadKind.Bomb,
                 TntKg = tnt,
                 RangeM = Numbers.Clamp(7.0 * Math.Pow(tnt, 1.0 / 3.0), 2.0, 400.0)
             };

@@ -14,7 +14,7 @@ namespace VolumetricExplosionFX.Core
             // plan must not be null. Both atmosphere bounds are strict: it must lie between 0.0002
             // and 0.45.
             double k = Numbers.Clamp(plan.Atmosphere, 0, 1);
-            return !surface && plan.Kind == PlanKind.Creep
+            return !surface && plan.Kind == EventKind.Destruction
                 && airSpeed >= MinSpeed && k > 0.0002 && k < 0.45;
         }
 

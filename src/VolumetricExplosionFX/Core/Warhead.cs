@@ -70,13 +70,13 @@ namespace VolumetricExplosionFX.Core
 
         // Does this warhead change how the event looks? Any known kind brings
         // its own effect, and the factory's generic picture must step aside.
-        public static bool Replaces(WarheadInfo w) { return w.Kind != WarheadKind.Unknown; }
+        public static bool Replaces(WarheadInfo w) { return w.Kind != WarheadKind.None; }
 
         // Fragments nothing: the blast is only flash and smoke.
         public static bool Small(WarheadInfo w)
         {
-            // Unknown and Kinetic are always small. EMP never falls under the 0.01 kg rule.
-            if (w.Kind == WarheadKind.Unknown || w.Kind == WarheadKind.Kinetic) return true;
+            // None and Kinetic are always small. EMP never falls under the 0.01 kg rule.
+            if (w.Kind == WarheadKind.None || w.Kind == WarheadKind.Kinetic) return true;
             if (w.Kind == WarheadKind.Shell) return w.TntKg < 0.25;
             return w.TntKg <= 0.01 && w.Kind != WarheadKind.Emp;
         }
@@ -98,8 +98,8 @@ namespace VolumetricExplosionFX.Core
         // gets its own energy, size, lifetime and colour on top.
         public static void Apply(FxPlan plan, WarheadInfo w)
         {
-            // Returns with the plan untouched for a null plan or an Unknown kind.
-            if (plan == null || w.Kind == WarheadKind.Unknown) return;
+            // Returns with the plan untouched for a null plan or a None kind.
+            if (plan == null || w.Kind == WarheadKind.None) return;
             var tnt = Numbers.Clamp(w.TntKg, 0.01, 1.0e11);
             // Uses 4.184 MJ per kg of TNT. For 1 kg the score below is log10(1 + 4184) ≈ 3.62.
             var joules = tnt * 4.184e6;
@@ -244,7 +244,7 @@ namespace VolumetricExplosionFX.Core
                 case WarheadKind.Shell: case WarheadKind.ContinuousRod: case WarheadKind.Kinetic: return 0.8;
                 case WarheadKind.HighExplosive: case WarheadKind.Emp: return 0.95;
                 case WarheadKind.Bomb: return 0.98;
-                // Thermobaric, Incendiary, Nuke, Structure and Unknown all keep the fire for its
+                // Thermobaric, Incendiary, Nuke, Structure and None all keep the fire for its
                 // full life.
                 default: return 1.0;
             }

@@ -70,7 +70,7 @@ namespace VolumetricExplosionFX.Core
             // Deep is a 0/1 flag and is used as a multiplier throughout.
             s.Deep = s.DomeR > 0 ? 1 : 0;
             s.Burst = s.Deep > 0 ? 0.25 + Splash.DomeDelay(plan) : 0;
-            s.Steep = plan.Warhead != WarheadKind.Unknown && s.Deep <= 0 ? 1 : 0;
+            s.Steep = plan.Warhead != WarheadKind.None && s.Deep <= 0 ? 1 : 0;
             // A shallow hit throws back a crown nearer its whole column height
             // than a deep burst does.
             s.Hc = s.H * (s.Deep > 0 ? 0.45 : 0.62 + 0.10 * Hash(seed, 11));
