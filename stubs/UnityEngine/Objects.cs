@@ -78,9 +78,11 @@ namespace UnityEngine
 
 		public void SetActive(bool value) { self = value; }
 
-		public T AddComponent<T>() where T : Component, new()
+		public T AddComponent<T>() where T : Component, new() { return (T)AddComponent(typeof(T)); }
+
+		public Component AddComponent(Type type)
 		{
-			T c = new T();
+			Component c = (Component)Activator.CreateInstance(type);
 			c.owner = this;
 			components.Add(c);
 			c.Added();
@@ -143,8 +145,11 @@ namespace UnityEngine
 
 		internal void Call(string method)
 		{
-			MethodInfo m = GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-			if (m != null) m.Invoke(this, null);
+			for (Type t = GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+			{
+				MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+				if (m != null) { m.Invoke(this, null); return; }
+			}
 		}
 
 		internal override void Added() { Call("Awake"); }

@@ -8,7 +8,7 @@ namespace GroundBlastFx.Config
 	/// <summary>The ground effects' live settings, and the word that they changed.</summary>
 	public static class GeSettings
 	{
-		public static RendererSettings Renderer { get; private set; } = new RendererSettings();
+		public static RendererSettings Renderer { get; internal set; } = new RendererSettings();
 
 		/// <summary>Whether scorch marks are saved with the game.</summary>
 		public static bool PersistentMarks { get; set; } = true;
