@@ -40,7 +40,7 @@ namespace VolumetricExplosionFX.Core
         public double ExplosionSpeed = 1;
         public double Brightness = 1;
         /// <summary>Seconds a medium (12 m) fireball glows.</summary>
-        public double GlowSeconds = 1.5;
+        public double GlowSeconds = 2;
         public double EdgeGlow = 0.5;
         public double SmokeOpacity = 1;
         public double SmokeHalfLife = 4;

@@ -12,7 +12,7 @@ namespace VolumetricExplosionFX.Core
         /// Degrees of shake at a distance in metres. A blast reaches 30 m at score 3 and ten
         /// times as far every 2.9 points (a nuke ten times further again); past four reaches
         /// nothing arrives. Air carries it, and so does water over a dome; in vacuum without a
-        /// dome nothing does. Score 6 at 100 m: reach 336 m, amplitude about 1 degree.
+        /// dome nothing does. Score 6 at 100 m: reach 336 m, amplitude about 1.3 degrees.
         /// </summary>
         public static double Amplitude(double score, double distance, double air, double dome, bool nuclear)
         {

@@ -7,13 +7,13 @@ namespace VolumetricExplosionFX.Core
     {
         /// <summary>
         /// Metres of water column, 0 unless the plan hit water. It grows with the square root of
-        /// size times speed and with the energy: radius 6 at 120 m/s and score 5 gives about 21 m.
+        /// size times speed and with the energy: radius 6 at 120 m/s and score 5 throws 20 m.
         /// </summary>
         public static double ColumnHeight(FxPlan plan)
         {
             if (plan.Kind != EventKind.WaterImpact) return 0;
-            double body = Math.Sqrt(Math.Max(plan.Radius, 0.5) * Math.Max(plan.ImpactSpeed, 1) / 10);
-            return Numbers.Clamp(2.5 * body * (0.5 + 0.1 * plan.VisualEnergyScore), 1, 400);
+            double body = Math.Sqrt(Math.Max(plan.Radius, 0.5) * Math.Max(plan.ImpactSpeed, 1) / 720);
+            return Numbers.Clamp(20 * body * (0.5 + 0.1 * plan.VisualEnergyScore), 1, 400);
         }
 
         /// <summary>
