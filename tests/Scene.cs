@@ -17,6 +17,10 @@ namespace VolumetricFXReconfigured.Tests
             foreach (GameObject go in Object.FindObjectsOfType<GameObject>()) Object.Destroy(go);
             FlightGlobals.VesselsLoaded.Clear();
             AssemblyLoader.loadedAssemblies.Clear();
+            // The cloud and scattering readers look for their mods once a run, so both stay listed.
+            Load("Atmosphere");
+            Load("scatterer");
+            Scatterer.Scatterer.Instance = null;
             FlightDriver.Pause = false;
             Reconfig.Current = null;
             EffectsApi.Clear();
@@ -32,6 +36,9 @@ namespace VolumetricFXReconfigured.Tests
             Camera.transform.position = new Vector3(0f, 20f, -150f);
             FlightCamera.fetch = new FlightCamera { mainCamera = Camera };
         }
+
+        internal static void Load(string name) =>
+            AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(typeof(Atmosphere.CloudsObject).Assembly, name));
 
         internal static CelestialBody Body(string name, Vector3 at, double radius)
         {

@@ -35,7 +35,8 @@ static class Program
 		Scatterer.Scatterer.Instance.planetsConfigsReader.scattererCelestialBodies.Add(new Scatterer.ScattererCelestialBody { celestialBody = planet });
 
 		// Starts from the default settings each run.
-		File.Delete(Path.Combine(ModPaths.PluginData, "Settings.xml"));
+		string file = Path.Combine(ModPaths.PluginData, "Settings.xml");
+		if (File.Exists(file)) File.Delete(file);
 		Step("Loading the flight scene: the game creates the mod's addons");
 		foreach (Type t in mod.GetTypes().Where(t => t.GetCustomAttribute<KSPAddon>()?.startup == KSPAddon.Startup.Flight))
 			new GameObject(t.Name).AddComponent(t);
@@ -82,7 +83,6 @@ static class Program
 		Frames(1);
 		GUI.Click("Test");
 		Frames(5);
-		string file = Path.Combine(ModPaths.PluginData, "Settings.xml");
 		Console.WriteLine("  settings file " + file + ": " + File.ReadLines(file).First(l => l.Contains("CameraShake")).Trim());
 
 		Step("The floating origin moves by 500 m");
