@@ -209,7 +209,7 @@ namespace VolumetricFXReconfigured.Tests
             splash.Show(Scene.Camera, volumes);
             volumes.End();
             var march = Scene.Camera.GetCommandBuffers(CameraEvent.BeforeForwardAlpha).Single();
-            Assert.Contains(march.Commands, c => c.Name == "DrawMesh" && c.Args[2] == assets.SplashMaterial);
+            Assert.Contains(march.Commands, c => c.Name == "DrawMesh" && ReferenceEquals(c.Args[2], assets.SplashMaterial));
             splash.Tick(splash.Duration + 0.1f, Vector4.zero, Vector3.zero, 1f);
             Assert.False(splash.Visible);
             Assert.Equal(0f, splash.Duration);

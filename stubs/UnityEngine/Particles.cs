@@ -80,7 +80,7 @@ namespace UnityEngine
 		}
 
 		readonly List<Particle> particles = new List<Particle>();
-		bool looping = true, awake = true, emitting = true, noisy, braking, playing;
+		bool looping = true, awake = true, emitting = true, noisy, braking;
 		float speed = 1f, drag;
 		int capacity = 1000;
 		ParticleSystemSimulationSpace space;
@@ -94,9 +94,9 @@ namespace UnityEngine
 		public SizeOverLifetimeModule sizeOverLifetime { get { return new SizeOverLifetimeModule(this); } }
 		public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get { return new LimitVelocityOverLifetimeModule(this); } }
 		public int particleCount { get { return particles.Count; } }
-		public bool isPlaying { get { return playing; } }
 
-		public void Play() { playing = true; }
+		// Emission is by script alone here, so starting the system changes nothing.
+		public void Play() { }
 		public void Clear() { particles.Clear(); }
 
 		public void Emit(EmitParams emitParams, int count)

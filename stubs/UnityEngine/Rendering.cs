@@ -102,14 +102,13 @@ namespace UnityEngine
 
 	public sealed class Material : Object
 	{
-		readonly HashSet<string> keywords = new HashSet<string>();
 		public Material(Shader shader) { this.shader = shader; name = shader.name; renderQueue = 2000; }
 		public Material(Material source) : this(source.shader) { mainTexture = source.mainTexture; renderQueue = source.renderQueue; }
 		public Shader shader { get; private set; }
 		public Texture mainTexture { get; set; }
 		public int renderQueue { get; set; }
-		public void EnableKeyword(string keyword) { keywords.Add(keyword); }
-		public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
+		// No shader keyword is ever enabled on the stand-in's materials.
+		public bool IsKeywordEnabled(string keyword) { return false; }
 	}
 
 	public sealed class MaterialPropertyBlock
@@ -119,7 +118,6 @@ namespace UnityEngine
 		public void SetColor(int nameID, Color value) { values[nameID] = value; }
 		public void SetFloat(int nameID, float value) { values[nameID] = value; }
 		public void SetVector(int nameID, Vector4 value) { values[nameID] = value; }
-		public Vector4 GetVector(int nameID) { object v; return values.TryGetValue(nameID, out v) && v is Vector4 ? (Vector4)v : Vector4.zero; }
 	}
 
 	public sealed class Mesh : Object
@@ -147,7 +145,6 @@ namespace UnityEngine
 			pixels = new Color[width * height];
 		}
 		public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
-		public Color GetPixel(int x, int y) { return pixels[y * width + x]; }
 		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 	}
 
@@ -182,7 +179,6 @@ namespace UnityEngine
 		public Bounds bounds { get { return new Bounds(transform.position, transform.lossyScale); } }
 		public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(sharedMaterials); }
 		public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties; }
-		public MaterialPropertyBlock PropertyBlock { get { return block; } }
 	}
 
 	public sealed class MeshRenderer : Renderer { }

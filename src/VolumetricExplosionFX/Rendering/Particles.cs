@@ -1,4 +1,6 @@
+using System;
 using UnityEngine;
+using VolumetricExplosionFX.Core;
 
 namespace VolumetricExplosionFX.Rendering
 {
@@ -64,26 +66,21 @@ namespace VolumetricExplosionFX.Rendering
     /// <summary>A seeded sequence for visual jitter; the same seed draws the same picture.</summary>
     internal struct VisualRandom
     {
-        private uint state;
+        private SplitRandom source;
 
-        internal VisualRandom(uint seed) { state = seed; }
+        internal VisualRandom(uint seed) { source = new SplitRandom(seed); }
 
-        /// <summary>A draw in [0, 1), from the top 24 bits of a mixed 32-bit state.</summary>
-        internal float Next()
-        {
-            state += 0x9E3779B9u;
-            uint z = state;
-            z = (z ^ (z >> 16)) * 0x85EBCA6Bu;
-            z = (z ^ (z >> 13)) * 0xC2B2AE35u;
-            z ^= z >> 16;
-            return (z >> 8) * (1f / 16777216f);
-        }
+        /// <summary>
+        /// A draw in [0, 1), cut down to a float's 24 bits so that it never rounds up to 1:
+        /// 0.99999999 gives 0.99999994.
+        /// </summary>
+        internal float Next() => (float)(Math.Floor(source.Next() * 16777216) / 16777216);
 
         /// <summary>A unit vector spread evenly over the sphere, from two draws.</summary>
         internal Vector3 Direction()
         {
-            float y = 2f * Next() - 1f, angle = Next() * Mathf.PI * 2f, r = Mathf.Sqrt(Mathf.Max(0f, 1f - y * y));
-            return new Vector3(r * Mathf.Cos(angle), y, r * Mathf.Sin(angle));
+            Vec3 d = source.Direction();
+            return new Vector3((float)d.X, (float)d.Y, (float)d.Z);
         }
     }
 }
