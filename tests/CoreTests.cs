@@ -574,8 +574,11 @@ namespace VolumetricFXReconfigured.Tests
         public void WarmupRunsWithoutTouchingTheSettings()
         {
             Reconfig.Current = null;
+            Aftermath.SceneWind = new Vec3(1, 0, 2);
             Warmup.Run();
             Assert.Null(Reconfig.Current);
+            Assert.Equal(2, Aftermath.SceneWind.Z);
+            Aftermath.SceneWind = default(Vec3);
         }
 
         [Fact]

@@ -611,6 +611,7 @@ namespace VFXReconfigured
 			internal readonly ResidueEmitter Residue = new ResidueEmitter();
 			internal readonly ParticleSystem Fire, Column, Tongues;
 			internal readonly SparkSound Sparks;
+			private readonly ParticleSystem[] systems;
 			internal BlastContext Blast;
 			internal bool Live;
 			internal float Age;
@@ -638,6 +639,7 @@ namespace VFXReconfigured
 				Fire = BlastParticles.System(Root.transform, "VFXR residue fire", assets.Cloud, settings.ParticlesPerEvent);
 				Column = BlastParticles.System(Root.transform, "VFXR smoke column", assets.Cloud, settings.ParticlesPerEvent * 4);
 				Tongues = BlastParticles.System(Root.transform, "VFXR flame tongues", assets.Glow, settings.ParticlesPerEvent);
+				systems = new[] { Fire, Column, Tongues };
 				Sparks = new SparkSound(Root.transform);
 			}
 
@@ -731,7 +733,7 @@ namespace VFXReconfigured
 					Blast.Settings.VolumeSteps / 56f);
 				Residue.Tick(Age, dt, Fire, Column, Tongues);
 				if (sparking) Sparks.Tick(Age);
-				foreach (ParticleSystem p in new[] { Fire, Column, Tongues }) p.Simulate(dt, true, false, false);
+				foreach (ParticleSystem p in systems) p.Simulate(dt, true, false, false);
 
 				// The aftermath: the lingering smoke once, the cook-off pops at their times, and
 				// lightning in a big cloud.
