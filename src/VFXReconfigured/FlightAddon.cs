@@ -220,8 +220,7 @@ namespace VFXReconfigured
 
 		/// <summary>
 		/// The generic picture of a part: its burnable mass and fuel shares, its kind, where it
-		/// is, the air and its speed. A part with 1500 kg of fuel in sea-level air scores about
-		/// 4.8, as the warm-up's tank does.
+		/// is, the air and its speed.
 		/// </summary>
 		internal static FxPlan PlanOf(Part part, out PartSnapshot snapshot, out Vector3 velocity)
 		{
@@ -258,11 +257,10 @@ namespace VFXReconfigured
 				Kind = kind,
 				Atmosphere = air,
 				ImpactSpeed = velocity.magnitude,
-				// 50 kg of fuel is a 1 m blast, 400 kg 2 m and 1500 kg about 3.1 m.
-				Radius = Numbers.Clamp(Math.Pow(Math.Max(burn, 50) / 50, 1.0 / 3.0), 1, 30),
+				Radius = FuelRadius(burn),
 				FireFraction = burn / (burn + 200),
 				SmokeFraction = air * burn / (burn + 200),
-				VisualEnergyScore = Numbers.Clamp(Math.Log10(1 + burn * 43), 2, 8),
+				VisualEnergyScore = FuelScore(burn),
 				BurnableKg = burn,
 				Soot = solidBooster ? 0.8 : 0.45,
 				Fill = room > 0 ? amount / room : 0,
@@ -276,6 +274,12 @@ namespace VFXReconfigured
 			if (plan.Sparks != null) plan.ElectricFraction = 0.5;
 			return plan;
 		}
+
+		/// <summary>Metres of blast from kg of fuel: 50 kg is 1 m, 400 kg 2 m and 1500 kg about 3.1 m.</summary>
+		private static double FuelRadius(double kg) => Numbers.Clamp(Math.Pow(Math.Max(kg, 50) / 50, 1.0 / 3.0), 1, 30);
+
+		/// <summary>The energy score of kg of fuel: 1500 kg scores about 4.8, as the warm-up's tank does.</summary>
+		private static double FuelScore(double kg) => Numbers.Clamp(Math.Log10(1 + kg * 43), 2, 8);
 
 		/// <summary>An exotic fuel brings its warhead first, then its own chemistry.</summary>
 		private static void ApplyExotic(FxPlan plan, ExoticInfo ex)
@@ -400,7 +404,7 @@ namespace VFXReconfigured
 				PartKind = leader.PartKind, Kind = EventKind.Destruction, Atmosphere = leader.Atmosphere,
 				ImpactSpeed = step.Speed, Radius = leader.Radius * Math.Sqrt(step.Fuel), BurnableKg = burn,
 				FireFraction = leader.FireFraction, SmokeFraction = leader.SmokeFraction, Soot = leader.Soot,
-				VisualEnergyScore = Numbers.Clamp(Math.Log10(1 + burn * 43), 2, 8), Lifetime = leader.Lifetime,
+				VisualEnergyScore = FuelScore(burn), Lifetime = leader.Lifetime,
 				Look = leader.Look, SmokeR = leader.SmokeR, SmokeG = leader.SmokeG, SmokeB = leader.SmokeB,
 			};
 		}
@@ -423,8 +427,8 @@ namespace VFXReconfigured
 			{
 				PartKind = k == 2 ? PartKind.SolidBooster : PartKind.LiquidTank,
 				Kind = flying ? EventKind.Destruction : water ? EventKind.WaterImpact : EventKind.GroundImpact,
-				Atmosphere = air, ImpactSpeed = speed[k], Radius = Math.Pow(kg[k] / 50, 1.0 / 3.0),
-				FireFraction = 0.9, SmokeFraction = 0.9 * air, VisualEnergyScore = Math.Log10(1 + kg[k] * 43),
+				Atmosphere = air, ImpactSpeed = speed[k], Radius = FuelRadius(kg[k]),
+				FireFraction = 0.9, SmokeFraction = 0.9 * air, VisualEnergyScore = FuelScore(kg[k]),
 				BurnableKg = kg[k], Soot = k == 2 ? 0.8 : 0.6, Fill = 1, Lifetime = 6,
 				Look = LookProfile.Default(k == 2 ? LookKind.Solid : LookKind.Tank),
 			};
