@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using GroundBlastFx.Config;
 using UnityEngine;
 using UnityEngine.Rendering;
 using VFXReconfigured;
@@ -74,6 +75,24 @@ namespace VolumetricFXReconfigured.Tests
             Assert.True(Live(addon).Single().Blast.SplashVolume);
             CommandBuffer march = Scene.Camera.GetCommandBuffers(CameraEvent.BeforeForwardAlpha).Single();
             Assert.Contains(march.Commands, c => c.Name == "DrawMesh");
+            Assert.Equal(DepthTextureMode.Depth, Scene.Camera.depthTextureMode);
+        }
+
+        [Fact]
+        public void ABigBlastsLightningLightsTheFlashLightUntilTheStrokeFades()
+        {
+            FlightAddon addon = Start();
+            Assert.True(addon.Spawn(Plans.Nuke(EventKind.Destruction), new Vector3(0f, 3000f, 5000f), Vector3.zero, 1));
+            Light flash = Object.FindObjectsOfType<Light>().Single(l => l.gameObject.name == "VFXR lightning light");
+            for (int i = 0; i < 200 && !flash.enabled; i++) Scene.Frames(1);
+            Assert.True(addon.Lightning.Flash(out Vector3 at, out float strength, out float range));
+            Assert.Equal(at, flash.transform.position);
+            Assert.Equal(range, flash.range);
+            Assert.Equal(8f * strength, flash.intensity);
+            for (int i = 0; i < 200 && flash.enabled; i++) Scene.Frames(1);
+            Assert.False(addon.Lightning.Flash(out at, out strength, out range));
+            Object.Destroy(addon.gameObject);
+            Assert.True(flash == null);
         }
 
         [Fact]
@@ -128,7 +147,7 @@ namespace VolumetricFXReconfigured.Tests
         }
 
         [Fact]
-        public void AClickOnASettingsToggleChangesAndSavesItAndALoadGetsItBack()
+        public void AClickOnAToggleAndADragOnASliderChangeAndSaveTheSettingsAndALoadGetsThemBack()
         {
             FlightAddon addon = Start();
             ApplicationLauncher.Instance.Buttons.Last().SetTrue();
@@ -139,8 +158,30 @@ namespace VolumetricFXReconfigured.Tests
             Scene.Frames(1);
             Assert.False(addon.Settings.CameraShake);
             Assert.False(addon.Shake.Enabled);
+            GUI.Drag("Explosion speed", 1.23f);
+            Scene.Frames(1);
+            Assert.Equal(1.25, addon.Settings.ExplosionSpeed);
             Object.Destroy(addon.gameObject);
-            Assert.False(Start(false).Settings.CameraShake);
+            FlightAddon again = Start(false);
+            Assert.False(again.Settings.CameraShake);
+            Assert.Equal(1.25, again.Settings.ExplosionSpeed);
+        }
+
+        [Fact]
+        public void AnOpenUntouchedGroundPageWritesNothingAndRaisesNoChange()
+        {
+            Start();
+            GeSettings.Renderer.EffectBrightness = VisualTuning.Brightness(0.9f);
+            int changes = 0;
+            System.Action count = () => changes++;
+            GeSettings.Changed += count;
+            ApplicationLauncher.Instance.Buttons.Last().SetTrue();
+            GUI.Click("Ground Effects");
+            Scene.Frames(5);
+            GeSettings.Changed -= count;
+            Assert.Contains("Label Brightness: 90 %", GUI.Drawn);
+            Assert.Equal(0, changes);
+            Assert.False(File.Exists(Path.Combine(ModPaths.PluginData, "Settings.xml")));
         }
 
         [Fact]

@@ -115,6 +115,22 @@ namespace VolumetricFXReconfigured.Tests
             Object.Destroy(addon.gameObject);
             Assert.Equal(0, Hidden());
         }
+
+        [Fact]
+        public void WithGroundImpactsOffABulletHitOnTheGroundThrowsNoDust()
+        {
+            Scene.Reset();
+            Scene.Load("BDArmory");
+            Scene.Planet.ocean = false;
+            var addon = new GameObject("addon").AddComponent<FlightAddon>();
+            Scene.Frames(1);
+            addon.Settings.Ground = false;
+            BulletHitFX.CreateBulletHit(new Vector3(0f, 0f, 50f), 30f, false);
+            Scene.Frames(2);
+            Assert.True(Scene.Particles("hit sparks") > 0);
+            Assert.Equal(0, Scene.Particles("hit dust") + Scene.Particles("hit spout"));
+            Object.Destroy(addon.gameObject);
+        }
     }
 
     public class CloudLayersTests

@@ -73,7 +73,7 @@ static class Program
 		Frames(1);
 		Buffers();
 
-		Step("The toolbar button, a settings change and a test explosion");
+		Step("The toolbar button, two settings changes and a test explosion");
 		ApplicationLauncher.Instance.Buttons[0].SetTrue();
 		Frames(1);
 		Console.WriteLine("  window: " + string.Join(" | ", GUI.Drawn.Take(6)));
@@ -81,9 +81,12 @@ static class Program
 		Frames(1);
 		GUI.Click("Camera shake");
 		Frames(1);
+		GUI.Drag("Smoke opacity", 1.23f);
+		Frames(1);
 		GUI.Click("Test");
 		Frames(5);
-		Console.WriteLine("  settings file " + file + ": " + File.ReadLines(file).First(l => l.Contains("CameraShake")).Trim());
+		Console.WriteLine("  settings file " + file + ": " + string.Join(" ", File.ReadLines(file)
+			.Where(l => l.Contains("CameraShake") || l.Contains("SmokeOpacity")).Select(l => l.Trim())));
 
 		Step("The floating origin moves by 500 m");
 		Vector3 before = GameObject.FindObjectsOfType<ParticleSystem>().First(p => p.particleCount > 0).transform.position;

@@ -45,6 +45,7 @@ namespace VFXReconfigured
 		internal string LightStatus = "";
 		internal string Conflict;
 		private PlumeOverlays plumes;
+		private Light flash;
 		private ProceduralAssets assets;
 		private VolumeAssets volumeAssets;
 		private ApplicationLauncherButton button;
@@ -80,6 +81,9 @@ namespace VFXReconfigured
 			Shake = new CameraShake { Enabled = Settings.CameraShake };
 			Hits = new HitBursts(assets);
 			Lightning = new Lightning(assets.Glow);
+			// The strike's light, on while a stroke is live.
+			flash = new GameObject("VFXR lightning light") { layer = EffectLayer.Value }.AddComponent<Light>();
+			flash.enabled = false;
 			plumes = new PlumeOverlays();
 			Volumes = new LowResVolumes(volumeAssets.CompositeMaterial) { FrontDepthMaterial = volumeAssets.FrontDepthMaterial };
 			Slots = new Slot[Settings.MaxEvents];
@@ -331,7 +335,7 @@ namespace VFXReconfigured
 				{
 					drawn = Near(d.Position, Settings.Distance);
 					if (drawn)
-						Hits.Hit(d.Position, Up(d.Position), (float)Warhead.BurstSize(d.Info.TntKg, d.Caliber), !d.Hit, ground, water);
+						Hits.Hit(d.Position, Up(d.Position), (float)Warhead.BurstSize(d.Info.TntKg, d.Caliber), !d.Hit, ground && Settings.Ground, water && Settings.Water);
 				}
 				else
 				{
@@ -480,6 +484,14 @@ namespace VFXReconfigured
 			Hits.SetSpeed(photo);
 			Hits.Simulate(Time.deltaTime);
 			Lightning.Tick(Time.deltaTime * photo);
+			Vector3 at;
+			float strength, range;
+			flash.enabled = Lightning.Flash(out at, out strength, out range) && Settings.Lighting;
+			flash.transform.position = at;
+			flash.range = range;
+			// As bright as a fireball's light at full glow: a fresh stroke (strength 1) gives 8,
+			// one at 0.4 of its life (strength 0.6) 4.8.
+			flash.intensity = 8f * strength;
 		}
 
 		/// <summary>Every flight camera's pass: the volumes into the reduced target, then the exotic glows.</summary>
@@ -499,9 +511,21 @@ namespace VFXReconfigured
 				Volumes.EyeUp = new Vector4(up.normalized.x, up.normalized.y, up.normalized.z, up.magnitude - (float)body.Radius);
 			}
 			Volumes.Begin(cam, Settings.VolumeDivisor);
-			foreach (Slot s in Slots) if (s.Live) s.Splash.Show(cam, Volumes.Available ? Volumes : null);
+			foreach (Slot s in Slots)
+				if (s.Live)
+				{
+					s.Splash.Show(cam, Volumes.Available ? Volumes : null);
+					if (s.Splash.NeedsNearDepth) NeedDepth(CameraRig.Near);
+					if (s.Splash.NeedsFarDepth) NeedDepth(CameraRig.Far);
+				}
 			Volumes.End();
 			foreach (Slot s in Slots) s.Exotic.ShowFor(cam);
+		}
+
+		/// <summary>Turns a camera's depth texture on, never off: other mods may want it too.</summary>
+		private static void NeedDepth(Camera cam)
+		{
+			if (cam != null) cam.depthTextureMode |= DepthTextureMode.Depth;
 		}
 
 		private void OnShift(Vector3d by)
@@ -557,7 +581,7 @@ namespace VFXReconfigured
 					float value = row.GetValue();
 					GUILayout.Label(row.Label + ": " + row.Format(value));
 					float moved = GUILayout.HorizontalSlider(value, row.Min, row.Max);
-					if (row.Step > 0) moved = Mathf.Clamp(row.Min + (float)Math.Round((moved - row.Min) / row.Step) * row.Step, row.Min, row.Max);
+					if (row.Step > 0 && moved != value) moved = Mathf.Clamp(row.Min + (float)Math.Round((moved - row.Min) / row.Step) * row.Step, row.Min, row.Max);
 					if (moved != value) { row.SetValue(moved); changed = true; }
 					break;
 				case UiRowKind.Choice:
@@ -592,6 +616,7 @@ namespace VFXReconfigured
 			if (Shake != null) Shake.Dispose();
 			if (Hits != null) Hits.Dispose();
 			if (Lightning != null) Lightning.Dispose();
+			if (flash != null) Destroy(flash.gameObject);
 			if (Volumes != null) Volumes.Dispose();
 			if (plumes != null) plumes.Clear();
 			if (Slots != null) foreach (Slot s in Slots) s.Dispose();
@@ -755,7 +780,7 @@ namespace VFXReconfigured
 				}
 				for (; popsDone < popCount && pops[popsDone].At <= Age; popsDone++)
 					hits.Hit(at + new Vector3((float)pops[popsDone].X, 0f, (float)pops[popsDone].Z), Vector3.up,
-						(float)pops[popsDone].Size, true, Blast.Ground, Blast.Water);
+						(float)pops[popsDone].Size, true, Blast.Ground && Blast.Settings.Ground, Blast.Water && Blast.Settings.Water);
 				strikes += dt * (float)Aftermath.LightningRate(plan, Age);
 				for (; strikes >= 1f; strikes -= 1f)
 				{

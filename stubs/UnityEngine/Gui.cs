@@ -1,6 +1,7 @@
 // Stand-in for the engine's immediate-mode GUI and keyboard: nothing is drawn. Each frame records
-// what was laid out, and the host can say which labelled control the user clicks next, or which
-// keys are pressed this frame, as a mouse and keyboard would.
+// what was laid out, and the host can say which labelled control the user clicks next, which
+// slider the user drags next and to what value, or which keys are pressed this frame, as a mouse
+// and keyboard would.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -19,13 +20,18 @@ namespace UnityEngine
 	public static class GUI
 	{
 		public delegate void WindowFunction(int id);
-		static string click;
+		static string click, drag;
+		static float dragTo;
 		public static bool enabled { get; set; } = true;
 		// What the last OnGUI pass laid out, one line a control.
 		public static readonly List<string> Drawn = new List<string>();
 
 		// The next control drawn with this label, while enabled, takes a click.
 		public static void Click(string label) { click = label; }
+
+		// The next slider drawn, while enabled, just after a label that starts with this text is
+		// dragged to this value, held within the slider's ends.
+		public static void Drag(string label, float value) { drag = label; dragTo = value; }
 
 		internal static void BeginFrame() { Drawn.Clear(); enabled = true; }
 
@@ -35,6 +41,15 @@ namespace UnityEngine
 			if (!enabled || click == null || click != label) return false;
 			click = null;
 			return true;
+		}
+
+		internal static float Dragged(float value, float min, float max)
+		{
+			string before = Drawn.Count > 0 ? Drawn[Drawn.Count - 1] : "";
+			Drawn.Add("Slider " + value);
+			if (!enabled || drag == null || !before.StartsWith("Label " + drag)) return value;
+			drag = null;
+			return Mathf.Clamp(dragTo, min, max);
 		}
 	}
 
@@ -53,8 +68,7 @@ namespace UnityEngine
 
 		public static float HorizontalSlider(float value, float leftValue, float rightValue)
 		{
-			GUI.Drawn.Add("Slider " + value);
-			return value;
+			return GUI.Dragged(value, leftValue, rightValue);
 		}
 
 		public static int Toolbar(int selected, string[] texts)

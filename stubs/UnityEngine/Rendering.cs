@@ -14,6 +14,7 @@ namespace UnityEngine
 	public enum LineAlignment { View }
 	public enum LineTextureMode { Stretch }
 	public enum AudioRolloffMode { Logarithmic }
+	[Flags] public enum DepthTextureMode { Depth = 1 }
 
 	public sealed class Camera : Behaviour
 	{
@@ -33,6 +34,7 @@ namespace UnityEngine
 		public int pixelHeight { get; set; } = 1080;
 		public bool orthographic { get; set; }
 		public RenderTexture targetTexture { get; set; }
+		public DepthTextureMode depthTextureMode { get; set; }
 
 		public static Camera[] allCameras
 		{

@@ -52,9 +52,10 @@ namespace VolumetricExplosionFX.Rendering
         internal float Duration { get { return admitted ? duration : 0f; } }
 
         /// <summary>
-        /// Whether the near depth is needed: visible and not targeted at the far camera.
+        /// Whether the near depth is needed: visible and not targeted at the far camera. With no
+        /// target it is needed, also when there is no far camera (Target and Far both null).
         /// </summary>
-        internal bool NeedsNearDepth { get { return visible && Target != CameraRig.Far; } }
+        internal bool NeedsNearDepth { get { return visible && (Target == null || Target != CameraRig.Far); } }
 
         /// <summary>
         /// With no target, both depths are requested, because NeedsNearDepth is then true as well.
