@@ -294,6 +294,9 @@ namespace VolumetricFXReconfigured.Tests
             Assert.True(late.Stem.W > early.Stem.W && late.Stem.W > 0);
             Assert.True(late.Ball.X > early.Ball.X);
             Assert.True(late.Jets.X > 0);
+            double tf = VolumeEvolution.FireballDuration(plan);
+            var piled = Frame(plan, layout, true, 3 * tf);
+            Assert.True(piled.Pile0.Z > 0 && piled.Pile1.Z > 0);
         }
 
         [Fact]

@@ -234,6 +234,7 @@ namespace VolumetricFXReconfigured.Tests
             Assert.True(sources[0].isPlaying && sources[0].volume > 0);
             sound.Tick(0.6f);
             Assert.Equal(1, sources[1].oneShots);
+            Assert.True(sources[1].volume > 0);
             sound.Tick((float)(plan.Sparks.Start + plan.Sparks.Seconds * 0.75));
             Assert.Equal(2, sources[1].oneShots);
             FlightDriver.Pause = true;
@@ -260,6 +261,9 @@ namespace VolumetricFXReconfigured.Tests
             emitter.Creep(creep);
             for (float t = 0f; t < until; t += 0.1f) emitter.Tick(t, 0.1f, fire, column, tongues);
             Assert.True(fire.particleCount > 0 && column.particleCount > 0);
+            var flames = new ParticleSystem.Particle[fire.particleCount];
+            fire.GetParticles(flames);
+            Assert.Contains(flames, p => p.color.a == 0.92f && p.color.r == 1f && p.color.b == 0.24f);
             return tongues.particleCount;
         }
 
@@ -387,6 +391,8 @@ namespace VolumetricFXReconfigured.Tests
             UnityEngine.Object.Destroy(part.gameObject);
             Assert.Equal("mushroom", EffectsApi.LookNear(new Vector3(0f, 0f, 105f), 10f));
             Assert.Null(EffectsApi.LookNear(new Vector3(0f, 0f, 150f), 10f));
+            EffectsApi.SetLookAt(new Vector3(0f, 0f, 130f), 40f, "antimatter", 5f);
+            Assert.Equal("mushroom", EffectsApi.LookNear(new Vector3(0f, 0f, 105f), 10f));
 
             EffectsApi.SetLookAt(new Vector3(500f, 0f, 0f), 20f, "antimatter", 5f);
             EffectsApi.Shift(new Vector3(100f, 0f, 0f));

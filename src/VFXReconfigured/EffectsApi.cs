@@ -145,17 +145,17 @@ namespace VFXReconfigured
 		internal static string LookNear(Vector3 position, float within)
 		{
 			string why = null;
-			// Starting from within², a part tag farther than that never wins.
-			float best = within * within;
+			// The nearest tag in its reach wins: a part tag within `within` metres, a point tag
+			// within its own radius, whatever the order they are enumerated in.
+			float best = float.MaxValue;
 			foreach (Tag t in tags.Values)
 			{
 				if (t.Part != null && t.DiedAt < 0) continue; // a part that has not died yet
 				float d = ((t.Part != null ? t.Part.transform.position : t.Where) - position).sqrMagnitude;
 				if (t.Within > 0 && d > t.Within * t.Within) continue; // placed at a point: its own radius
-				if (d > best && t.Within <= 0) continue;               // otherwise the nearest hit wins
-				// A point tag in its own range always replaces the result, so among several the
-				// one enumerated last wins.
-				best = Mathf.Min(best, d);
+				if (t.Within <= 0 && d > within * within) continue;    // otherwise within metres
+				if (d > best) continue;                                // the nearest hit wins
+				best = d;
 				why = t.Look;
 			}
 			return why;

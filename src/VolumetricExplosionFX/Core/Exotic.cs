@@ -311,7 +311,7 @@ namespace VolumetricExplosionFX.Core
             }
             plan.Exotic = ExoticKind.Graviolium;
             plan.ExoticUnits = units;
-            // 1.5 s beyond the lens duration outlasts LensEnd, which is duration + 1.2.
+            // 1.5 s beyond the lens duration outlasts LensEnd, which is duration + RingLife (1.4 s).
             plan.Lifetime = Math.Max(plan.Lifetime, LensDuration(units) + 1.5);
         }
 
@@ -327,7 +327,7 @@ namespace VolumetricExplosionFX.Core
             double duration = LensDuration(units);
             // Radius is set even when the lens is not alive.
             s.Radius = mass;
-            if (age < 0.0 || age > duration + 1.2)
+            if (age < 0.0 || age > duration + RingLife)
             {
                 return s;
             }
@@ -364,7 +364,7 @@ namespace VolumetricExplosionFX.Core
         public static double LensEnd(double units)
         {
             // Must match the alive window in Lens.
-            return LensDuration(units) + 1.2;
+            return LensDuration(units) + RingLife;
         }
 
         private static double Log(double x)

@@ -340,7 +340,7 @@ namespace VolumetricExplosionFX.Core
             if ((layout.NukeHumid | water) && !vacuum && atmosphere > 0.5)
             {
                 double seq = 0.9 * tf;
-                for (int front = 0; front < 1; front++)
+                for (int front = 0; front < 2; front++)
                 {
                     double cLofted = seq + (0.6 + 1.4 * front) * tf;
                     double fireballL = Growth(fireball, tf, cLofted);

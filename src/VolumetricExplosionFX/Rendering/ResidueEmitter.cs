@@ -288,7 +288,7 @@ namespace VolumetricExplosionFX.Rendering
                     float flrise = thisFlameH / (flsize * 0.55f) * (0.7f + 0.5f * (float)rnd.Next()) * pulse * 0.7f;
                     flvel = new Vector3((float)(rnd.Next() - 0.5) * 0.08f * flrise, flrise,
                         (float)(rnd.Next() - 0.5) * 0.08f * flrise) + dispersal + drift * 0.3f;
-                    SmokeParticles.Emit(fire, flpos, flvel, flheight, flsize, new Color(tint.r, tint.g, tint.b, 0.92f), (float)(rnd.Next() * 360.0));
+                    SmokeParticles.Emit(fire, flpos, flvel, flheight, flsize, Tongue((float)rnd.Next(), 0.92f), (float)(rnd.Next() * 360.0));
 
                     // A flickering tongue or two from superheated ground just outside the base:
                     // they climb off the air above the hot surface, never as a budding column.

@@ -34,6 +34,7 @@ namespace VolumetricExplosionFX.Rendering
             loop.clip = hiss;
             loop.loop = true;
             shots = Source(go);
+            shots.volume = 1f;
         }
 
         private static AudioSource Source(GameObject go)
