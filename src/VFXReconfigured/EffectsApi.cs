@@ -144,7 +144,7 @@ namespace VFXReconfigured
 		/// point, or null.</summary>
 		internal static string LookNear(Vector3 position, float within)
 		{
-			string why = null;
+			string look = null;
 			// The nearest tag in its reach wins: a part tag within `within` metres, a point tag
 			// within its own radius, whatever the order they are enumerated in.
 			float best = float.MaxValue;
@@ -156,9 +156,9 @@ namespace VFXReconfigured
 				if (t.Within <= 0 && d > within * within) continue;    // otherwise within metres
 				if (d > best) continue;                                // the nearest hit wins
 				best = d;
-				why = t.Look;
+				look = t.Look;
 			}
-			return why;
+			return look;
 		}
 
 		/// <summary>Follows live parts, stamps tags whose part is gone, and drops

@@ -323,10 +323,10 @@ namespace VolumetricExplosionFX.Core
         public static LensState Lens(double units, double age)
         {
             LensState s = new LensState();
-            double mass = LensRadius(units);
+            double radius = LensRadius(units);
             double duration = LensDuration(units);
             // Radius is set even when the lens is not alive.
-            s.Radius = mass;
+            s.Radius = radius;
             if (age < 0.0 || age > duration + RingLife)
             {
                 return s;
@@ -335,8 +335,8 @@ namespace VolumetricExplosionFX.Core
             s.Alive = true;
             double grow = Smooth(0.0, 0.35, age) *
                 Math.Pow(1.0 - Smooth(duration - 0.6, duration, age), 1.5);
-            s.Einstein = 0.4 * mass * grow;
-            s.Core = 0.13 * mass * grow;
+            s.Einstein = 0.4 * radius * grow;
+            s.Core = 0.13 * radius * grow;
             // The opening ring starts 0.1 s in and ends by 1.5 s, before the shortest duration of
             // 3 s, so the two rings never overlap. The collapse ring is 1.2 times stronger.
             double after = age - 0.1;
@@ -344,8 +344,8 @@ namespace VolumetricExplosionFX.Core
             double since = past >= 0.0 ? past : after;
             if (since >= 0.0 && since <= RingLife)
             {
-                // The ring grows from 0.3 to 2.5 times mass over RingLife.
-                s.RingRadius = mass * (0.3 + 2.2 * since / RingLife);
+                // The ring grows from 0.3 to 2.5 times the radius over RingLife.
+                s.RingRadius = radius * (0.3 + 2.2 * since / RingLife);
                 s.RingAmp = Math.Pow(1.0 - since / RingLife, 1.5) * (past >= 0.0 ? 1.2 : 1.0);
             }
             // The opening flash starts at 1 and decays over 0.15 s. The collapse flash starts at
@@ -353,8 +353,8 @@ namespace VolumetricExplosionFX.Core
             s.Flash = Math.Exp(-age / 0.15) +
                 (past >= 0.0 ? 1.3 * Math.Exp(-past / 0.2) : 0.0);
             s.FlashRadius = past >= 0.0
-                ? 1.6 * mass
-                : 1.2 * mass;
+                ? 1.6 * radius
+                : 1.2 * radius;
             return s;
         }
 
@@ -612,7 +612,7 @@ namespace VolumetricExplosionFX.Core
             plan.Soot = 0.0;
             plan.WhiteFlame = 0.0;
             plan.OreKg = 0.0;
-            plan.VaporFraction = System.Math.Max(plan.VaporFraction, 0.85);
+            plan.VaporFraction = Math.Max(plan.VaporFraction, 0.85);
             plan.SmokeR = 0.9;
             plan.SmokeG = 0.91;
             plan.SmokeB = 0.93;
@@ -705,7 +705,7 @@ namespace VolumetricExplosionFX.Core
         {
             // times and offsets must be non-null. count is cut to the shorter array, and entries
             // past count are left as they were.
-            count = System.Math.Min(PulseCount(units), System.Math.Min(times.Length, offsets.Length));
+            count = Math.Min(PulseCount(units), Math.Min(times.Length, offsets.Length));
             SplitRandom r = new SplitRandom(seed ^ 0x50554C53u);
             double t = 0.0;
             for (int i = 0; i < count; i++)

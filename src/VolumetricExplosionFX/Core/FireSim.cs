@@ -70,8 +70,8 @@ namespace VolumetricExplosionFX.Core
         public static readonly Variant NukeAir = new Variant {
             Frames = 24, Half = 2.40f, Height = 9.6f, TMax = 4.2f, TimePower = 1.5f,
             RefRadius = 1.8287f, SourceY = 2.6f, MaxXZ = 2.4429f, MaxY = 9.0429f,
-            Bounds = FireSimTable.NukeairBounds, Radius = FireSimTable.NukeairRadius,
-            LastWhole = Whole(FireSimTable.NukeairBounds, 24, 9.6f), Ground = false };
+            Bounds = FireSimTable.NukeAirBounds, Radius = FireSimTable.NukeAirRadius,
+            LastWhole = Whole(FireSimTable.NukeAirBounds, 24, 9.6f), Ground = false };
         public static readonly Variant[] NukeRuns = { Nuke, Nuke2, NukeAir };
         /// <summary>
         /// One loaded flag per nuke run, in NukeRuns order; NukeLoaded is the first.
@@ -90,22 +90,22 @@ namespace VolumetricExplosionFX.Core
         /// </summary>
         public static int GroundLoaded = 1;
         public static int AirLoaded = 1;
-        public static bool IsNukeRun(int run) => run >= 4 && run <= 6;
+        public static bool IsNukeRun(int run) => run >= NukeRun && run <= NukeAirRun;
         /// <summary>
         /// An unloaded nuke run falls back to 4 on the surface or 6 in the air if that one is
         /// loaded, otherwise to 0. Other runs that are zero, negative or not yet loaded also become
         /// 0.
         /// </summary>
         public static int Usable(bool surface, int run) => IsNukeRun(run)
-            ? (NukeHave[run - 4] ? run
-                : surface && NukeHave[0] ? 4 : !surface && NukeHave[2] ? 6 : 0)
+            ? (NukeHave[run - NukeRun] ? run
+                : surface && NukeHave[0] ? NukeRun : !surface && NukeHave[2] ? NukeAirRun : 0)
             : run <= 0 || run >= (surface ? GroundLoaded : AirLoaded) ? 0
             : run;
         public static Variant Run(bool surface, int run)
         {
             int r = Usable(surface, run);
             // Run 0 of each list always exists, so every fallback indexes safely.
-            return IsNukeRun(r) ? NukeRuns[r - 4] : surface ? GroundRuns[r] : AirRuns[r];
+            return IsNukeRun(r) ? NukeRuns[r - NukeRun] : surface ? GroundRuns[r] : AirRuns[r];
         }
         // Union over the runs: RefRadius takes the smallest, MaxXZ/MaxY the largest.
         static readonly double BaseRef = Math.Min(Math.Min(Ground.RefRadius, Ground2.RefRadius), Air.RefRadius);
@@ -128,7 +128,7 @@ namespace VolumetricExplosionFX.Core
             // that back through Usable.
             switch (warhead)
             {
-                case WarheadKind.Nuke: return pick < 0.5 ? 4 : 5;
+                case WarheadKind.Nuke: return pick < 0.5 ? NukeRun : NukeRun2;
                 case WarheadKind.Bomb: return pick < 0.40 ? 1 : pick < 0.75 ? 3 : 2;
                 case WarheadKind.Structure: return pick < 0.55 ? 1 : 3;
                 case WarheadKind.Thermobaric:
@@ -146,7 +146,7 @@ namespace VolumetricExplosionFX.Core
         }
         public static int ChooseAir(WarheadKind warhead, double pick)
         {
-            if (warhead == WarheadKind.Nuke) return 6;
+            if (warhead == WarheadKind.Nuke) return NukeAirRun;
             // Scaling by 7.31 and keeping the fraction lets the ground pick value be reused
             // without tying the two choices together; for a uniform pick, about 45% of blasts get
             // run 1.

@@ -27,8 +27,8 @@ namespace VolumetricExplosionFX.Core
         public static readonly float[] NukeRadius = Radius(1.8803f);
         public static readonly float[] Nuke2Bounds = Bounds(2.4f, 9.6f, 2.4429f, 8.6143f, 1.15f);
         public static readonly float[] Nuke2Radius = Radius(1.8561f);
-        public static readonly float[] NukeairBounds = Bounds(2.4f, 9.6f, 2.4429f, 9.0429f, 2.6f);
-        public static readonly float[] NukeairRadius = Radius(1.8287f);
+        public static readonly float[] NukeAirBounds = Bounds(2.4f, 9.6f, 2.4429f, 9.0429f, 2.6f);
+        public static readonly float[] NukeAirRadius = Radius(1.8287f);
 
         /// <summary>How far the run has spread by a frame: 0 at the first, 1 at the last, fast early.</summary>
         private static float Spread(int frame)

@@ -20,10 +20,10 @@ namespace VolumetricExplosionFX.Core
             double x = Math.Max(Math.Pow(10, (tf - 5.5) / 2.2) - 1, 0.01);
             double tr = 0.05 + 0.04 * Math.Pow(x, 0.44);
             double tw = 0.6 + 0.35 * Math.Log10(1 + x);
-            double log = 0.95 * Smooth(0, tr, age) * Math.Exp(-Math.Max(age - tr, 0) / tw);
+            double hump = 0.95 * Smooth(0, tr, age) * Math.Exp(-Math.Max(age - tr, 0) / tw);
             // This takes the larger of a 60 ms spike and the slower hump, then doubles it. It is 0
             // at age 0 and peaks near 2 just after the 12 ms ramp-in.
-            return 2.0 * Math.Max(Math.Exp(-age / 0.06), log) * Smooth(0, 0.012, age);
+            return 2.0 * Math.Max(Math.Exp(-age / 0.06), hump) * Smooth(0, 0.012, age);
         }
 
         /// <summary>
@@ -78,8 +78,8 @@ namespace VolumetricExplosionFX.Core
         {
             // Clamped at 0 so that Pow(reach, 0.8) never takes a negative base.
             double reach = Math.Max(f.Torus.W, 0), dust = f.Dust.W;
-            double recent = ((0.15 + 0.85 * night) * Math.Pow(reach, 0.8) + 0.5 * night * f.Heat.W) * dust;
-            return new Vec4(2.6 * f.Ball.Y * box, recent,
+            double strength = ((0.15 + 0.85 * night) * Math.Pow(reach, 0.8) + 0.5 * night * f.Heat.W) * dust;
+            return new Vec4(2.6 * f.Ball.Y * box, strength,
                             Numbers.Clamp(reach * 1.6, 0, 1), 0);
         }
 
@@ -203,57 +203,57 @@ namespace VolumetricExplosionFX.Core
             // to 1.
             double moundR = growth + (0.55 * capR - growth) * lift;
             // The canopy widens and the mound contracts as the cloud hangs.
-            double recoil = VolumeEvolution.VolumeDuration(plan);
-            double hanging = Smooth(0.45 * recoil, 0.96 * recoil, age);
+            double life = VolumeEvolution.VolumeDuration(plan);
+            double hanging = Smooth(0.45 * life, 0.96 * life, age);
             capR *= 1 + 0.7 * hanging;
             moundR *= 1 - 0.4 * hanging;
             double topH = Math.Max(0, top - moundR);
             // The torus: radial half width 0.6 capR, half height 0.42 capR.
-            double thin = 0.6 * capR;
-            double hemi = 0.42 * capR;
-            // hemi is floored at 1 so that a tiny cap cannot divide by zero.
-            double radial = 0.9 * (top - fireball) / Math.Max(hemi, 1);
-            double torus = Megaton(kt);
+            double halfWidth = 0.6 * capR;
+            double halfHeight = 0.42 * capR;
+            // halfHeight is floored at 1 so that a tiny cap cannot divide by zero.
+            double radial = 0.9 * (top - fireball) / Math.Max(halfHeight, 1);
+            double megaton = Megaton(kt);
             // Outside a vacuum the weights 0.5, 0.38 and 0.12 sum to 1, so at age 0 this is 0.5 +
-            // 0.5·(1 + 0.3·torus), exactly 1 below a megaton. Glare and Halo read it through
+            // 0.5·(1 + 0.3·megaton), exactly 1 below a megaton. Glare and Halo read it through
             // Torus.W.
             double ballDecay = vacuum ? Math.Exp(-age / (0.15 * tf))
                 : 0.5 * Math.Exp(-age / (0.9 * tf)) + (0.38 * Math.Exp(-age / (6 * tf))
-                  + 0.12 * Math.Exp(-age / (22 * tf * (1 + torus)))) * (1 + 0.3 * torus);
+                  + 0.12 * Math.Exp(-age / (22 * tf * (1 + megaton)))) * (1 + 0.3 * megaton);
             // Lengths are in box units; W stays the dimensionless lift.
             f.Ball = new Vec4(topH / box, capR / box, moundR / box,
                               lift);
-            f.Torus = new Vec4(thin / box, hemi / box, radial, ballDecay);
+            f.Torus = new Vec4(halfWidth / box, halfHeight / box, radial, ballDecay);
 
             // The stem runs from the floor (the surface) up towards the cap's base, filling as
             // it forms; it thins as the cloud hangs.
             double bottomR = -floor;
             double foot = topH - 0.55 * moundR;
-            double together;
-            if (vacuum) together = 0;
+            double fill;
+            if (vacuum) fill = 0;
             else switch (kind)
             {
                 // A low airburst gets a full stem up to 1.59 fireballs of height, falling to 0.25
                 // at 5 fireballs. A high airburst gets none.
-                case NukeKind.LowAir: together = Numbers.Clamp(1.35 - 0.22 * floor / fireball, 0.25, 1)
+                case NukeKind.LowAir: fill = Numbers.Clamp(1.35 - 0.22 * floor / fireball, 0.25, 1)
                                        * Smooth(0.5 * tf, 4 * tf, age); break;
-                case NukeKind.Surface: together = Smooth(0.03 * tf, 0.7 * tf, age); break;
-                default: together = 0; break;
+                case NukeKind.Surface: fill = Smooth(0.03 * tf, 0.7 * tf, age); break;
+                default: fill = 0; break;
             }
             // Its width comes from the cap and the yield; airbursts get a narrower stem.
-            double center = capR * Numbers.Clamp(0.2 * Math.Pow(kt / 20.0, -0.1), 0.11, 0.26)
-                          * (1 + 0.6 * torus) * (kind == NukeKind.Surface ? 1.0 : 0.65);
+            double stemR = capR * Numbers.Clamp(0.2 * Math.Pow(kt / 20.0, -0.1), 0.11, 0.26)
+                          * (1 + 0.6 * megaton) * (kind == NukeKind.Surface ? 1.0 : 0.65);
             // The width factor is 0.2 at 20 kt and clamps to 0.11 from about 7900 kt. Stem holds
-            // bottom, radius, the top grown by together, and density.
-            f.Stem = new Vec4(bottomR / box, center / box,
-                              (bottomR + together * Math.Max(foot - bottomR, 0)) / box,
-                              (together > 0 ? (kind == NukeKind.Surface ? 1.0 : 0.6)
+            // bottom, radius, the top grown by fill, and density.
+            f.Stem = new Vec4(bottomR / box, stemR / box,
+                              (bottomR + fill * Math.Max(foot - bottomR, 0)) / box,
+                              (fill > 0 ? (kind == NukeKind.Surface ? 1.0 : 0.6)
                                              * (0.4 + 0.6 * Smooth(0.1 * tf, 1.6 * tf, age)) : 0)
                               * (1 - 0.5 * hanging));
 
             // The skirt spreads around the stem's foot, wider on water, strongest for a surface
             // blast and fading with height for airbursts and as the cloud hangs.
-            double skirt = center * (1.5 + (water ? 4.2 : 2.1) * (1 + 1.5 * torus)
+            double skirt = stemR * (1.5 + (water ? 4.2 : 2.1) * (1 + 1.5 * megaton)
                          * Smooth(0.05 * tf, (water ? 5 : 4) * tf, age));
             double skirtDensity;
             switch (kind)
@@ -265,7 +265,7 @@ namespace VolumetricExplosionFX.Core
             // Density fades in over 0.03 to 0.4 tf, then out over 30% to 65% of the volume's
             // duration.
             skirtDensity *= Smooth(0.03 * tf, 0.4 * tf, age);
-            skirtDensity *= 1 - Smooth(0.3 * recoil, 0.65 * recoil, age);
+            skirtDensity *= 1 - Smooth(0.3 * life, 0.65 * life, age);
             // A vacuum replaces both radius and density, and only a surface burst keeps a brief
             // dust skirt.
             if (vacuum)
@@ -309,19 +309,19 @@ namespace VolumetricExplosionFX.Core
             // late frames settle on the final colour whatever the start.
             double er = cr + (gr - cr) * broadenP, eg = cg + (gg - cg) * broadenP, eb = cb + (gb - cb) * broadenP;
             er += (fr - er) * broadenS; eg += (fg - eg) * broadenS; eb += (fb - eb) * broadenS;
-            if (plan.Tint == 4) Exotic.GreenSmoke(ref er, ref eg, ref eb, 0.85);
+            if (plan.Tint == Exotic.TintGreen) Exotic.GreenSmoke(ref er, ref eg, ref eb, 0.85);
             // Cap.W falls from 1 to 0 over 0.03 to 0.3 tf, which ends Glare's cap term early.
-            double stale = 1 - Smooth(0.03 * tf, 0.3 * tf, age);
-            f.Cap = new Vec4(er, eg, eb, stale);
+            double capFade = 1 - Smooth(0.03 * tf, 0.3 * tf, age);
+            f.Cap = new Vec4(er, eg, eb, capFade);
             // Dust.W scales Glare's flash and cap terms and the Halo strength, so fading the
             // volume fades them too.
-            double dustGrey = Numbers.Clamp(s.Fade, 0, 1) * (1 - 0.85 * s.Dissolve);
+            double dustFade = Numbers.Clamp(s.Fade, 0, 1) * (1 - 0.85 * s.Dissolve);
             f.Dust = water
-                ? new Vec4(0.74, 0.77, 0.80, dustGrey) // water vapour
+                ? new Vec4(0.74, 0.77, 0.80, dustFade) // water vapour
                 : new Vec4(Numbers.Clamp(0.45 * plan.DustR + 0.25, 0, 1),
                            Numbers.Clamp(0.45 * plan.DustG + 0.20, 0, 1),
                            Numbers.Clamp(0.45 * plan.DustB + 0.14, 0, 1),
-                           dustGrey);
+                           dustFade);
             f.Extra = new Vec4(s.NukeWilson.X, s.NukeWilson.Y, s.Nuke.Z, s.NukeIce.Z);
 
             // Ground-fed wall: humid, not high-air, not vacuum, within its time window.
@@ -381,16 +381,16 @@ namespace VolumetricExplosionFX.Core
             else { leanX /= leanN; leanZ /= leanN; }
             // It grows late in the cloud's life; the slanted late top settles up the stem.
             double leanMax = vacuum ? 0
-                : top * (0.05 * Smooth(4 * tf, 0.4 * recoil, age)
-                        + 0.2 * Smooth(0.4 * recoil, 0.98 * recoil, age));
-            // leanMax reaches 0.05 of the top by 0.4 recoil and 0.25 of the top by 0.98 recoil;
+                : top * (0.05 * Smooth(4 * tf, 0.4 * life, age)
+                        + 0.2 * Smooth(0.4 * life, 0.98 * life, age));
+            // leanMax reaches 0.05 of the top by 0.4 life and 0.25 of the top by 0.98 life;
             // there is none in a vacuum.
-            double settle = Smooth(0.5 * recoil, 0.86 * recoil, age);
+            double settle = Smooth(0.5 * life, 0.86 * life, age);
             // The late top starts three stem widths below the stem's bottom and rises to 8% past
             // the foot as settle reaches 1.
-            double lateTop = bottomR - 3 * center + settle * (1.08 * Math.Max(foot - bottomR, 0)
-                           + 3 * center);
-            f.Late = new Vec4(Smooth(0.5 * recoil, recoil, age),
+            double lateTop = bottomR - 3 * stemR + settle * (1.08 * Math.Max(foot - bottomR, 0)
+                           + 3 * stemR);
+            f.Late = new Vec4(Smooth(0.5 * life, life, age),
                               leanX * leanMax / box, leanZ * leanMax / box,
                               lateTop / box);
             // ShockRadius is in box units, so blastR goes back to world units to be compared with

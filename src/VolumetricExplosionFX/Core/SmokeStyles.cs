@@ -16,10 +16,10 @@ namespace VolumetricExplosionFX.Core
             double chance0 = Numbers.Clamp(chance, 0, 1 - 1e-6); // draw in [0,1)
             // At soot 0 the cuts are Column below 0.20, Billow below 0.45, Creep below 0.75, and
             // Puffing for the rest. At soot 1 the cuts move to 0.35, 0.70 and 0.85.
-            double puffBand = 0.20 + 0.15 * soot;
-            double billowBand = puffBand + 0.25 + 0.10 * soot;
+            double columnBand = 0.20 + 0.15 * soot;
+            double billowBand = columnBand + 0.25 + 0.10 * soot;
             double creepBand = billowBand + 0.30 - 0.15 * soot;
-            if (chance0 < puffBand) return SmokeStyle.Column;
+            if (chance0 < columnBand) return SmokeStyle.Column;
             if (chance0 < billowBand) return SmokeStyle.Billow;
             if (chance0 < creepBand) return SmokeStyle.Creep;
             return SmokeStyle.Puffing;

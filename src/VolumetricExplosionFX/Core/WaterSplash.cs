@@ -155,7 +155,7 @@ namespace VolumetricExplosionFX.Core
             var fade = 1 - Smooth(lifetime - Math.Min(4, 0.4 * lifetime), lifetime, age);
             // Negative until a deep dome bursts. For a shallow hit Burst is 0, so this equals age.
             var post = age - s.Burst;
-            var v0 = s.V0 / g;
+            var riseTime = s.V0 / g;
             var life = s.Life;
             var opening = Smooth(0.25 * life, life, post);
             var crown = post > 0 && post < life ? 1.0 : 0.0;
@@ -181,34 +181,34 @@ namespace VolumetricExplosionFX.Core
             var settle = MistSeconds(s);
             // Decay starts after 60% of the crown's life.
             var grace = Math.Max(post - 0.6 * life, 0);
-            var chalk = s.Mist * Smooth(0.3 * life, life, post) * Math.Exp(-grace / settle) * fade * (1 + 0.8 * s.Steep);
+            var spray = s.Mist * Smooth(0.3 * life, life, post) * Math.Exp(-grace / settle) * fade * (1 + 0.8 * s.Steep);
             var top = 0.6 * s.Rb;
             var up = 0.35 * s.Rb * (1 + 0.12 * grace);
             var radial = 0.30 * s.Rb * (1 + 0.08 * grace);
             f.Spray = new Vec4(top * (1 - 0.4 * s.Steep), up,
-                               Math.Max(0.35 * s.Rb * (1 + 1.2 * s.Steep) - 0.6 * grace, radial * 0.7), chalk * 0.14 / Math.Max(up, 0.5));
+                               Math.Max(0.35 * s.Rb * (1 + 1.2 * s.Steep) - 0.6 * grace, radial * 0.7), spray * 0.14 / Math.Max(up, 0.5));
 
             // Haze: the jet's own top, settling after the jet is spent.
             var rise = Math.Max(sinceJet - jetSpan, 0);
-            var hjet = s.Jet * s.Mist * Smooth(0.6 * jetSpan, 1.3 * jetSpan, sinceJet) * Math.Exp(-rise / settle) * fade;
+            var haze = s.Jet * s.Mist * Smooth(0.6 * jetSpan, 1.3 * jetSpan, sinceJet) * Math.Exp(-rise / settle) * fade;
             var radius = Math.Max(2.5 * s.Rj, 0.12 * s.Hj) * (1 + 0.1 * rise);
-            f.Haze = new Vec4(radial, hjet * 0.14 / Math.Max(radius, 0.5), Math.Max(0.55 * s.Hj - 0.8 * rise, 0.25 * s.Hj), radius);
+            f.Haze = new Vec4(radial, haze * 0.14 / Math.Max(radius, 0.5), Math.Max(0.55 * s.Hj - 0.8 * rise, 0.25 * s.Hj), radius);
 
             // Surge rings: spreading out from the crown and fading as they go.
-            var start = s.Burst + (s.Deep > 0 ? 0.3 : 0.8 * v0);
+            var start = s.Burst + (s.Deep > 0 ? 0.3 : 0.8 * riseTime);
             var since = Math.Max(age - start, 0);
             var decay = 1.6;
             var speed = 0.3 * s.V0 + 3;
             var r0 = s.Rc * 1.3 + speed * decay * (1 - Math.Exp(-since / decay));
-            var fadeOut = age > start ? s.Mist * Smooth(0, 0.8, since) * Math.Exp(-since / (1.3 * settle)) * fade : 0;
+            var surge = age > start ? s.Mist * Smooth(0, 0.8, since) * Math.Exp(-since / (1.3 * settle)) * fade : 0;
             var aft = 0.12 * s.H + 0.12 * (r0 - s.Rc);
             var width = 0.16 * s.Hc * (1 + 0.25 * Math.Min(since / decay, 2.0));
             // The multiplier is zero for a shallow hit, so only a deep burst shows surge rings.
-            f.Surge = new Vec4(r0, aft, width, fadeOut * (s.Deep > 0 ? 0.42 : 0) / Math.Max(aft, 0.5));
+            f.Surge = new Vec4(r0, aft, width, surge * (s.Deep > 0 ? 0.42 : 0) / Math.Max(aft, 0.5));
 
             // Foam disc: a deep burst's is wider by its dome.
-            var tint = 0.75 * s.Rb + (s.Deep > 0 ? 0.6 * s.DomeR : 0);
-            f.Foam = new Vec4(tint, 0.35 * tint, Smooth(0, 0.4, age) * Math.Exp(-age / (1.6 * settle)) * fade, s.Deep);
+            var foam = 0.75 * s.Rb + (s.Deep > 0 ? 0.6 * s.DomeR : 0);
+            f.Foam = new Vec4(foam, 0.35 * foam, Smooth(0, 0.4, age) * Math.Exp(-age / (1.6 * settle)) * fade, s.Deep);
 
             // Dome: a deep burst's swelling surface, gone once it bursts.
             if (s.Deep > 0)
@@ -230,24 +230,24 @@ namespace VolumetricExplosionFX.Core
                                   along > 0.001 ? dz / along * drift : 0, 0.6 * s.Rb);
 
             // Wind: takes hold once half the crown's life has passed.
-            var shake = Math.Max(age - 0.5 * life, 0);
+            var windAge = Math.Max(age - 0.5 * life, 0);
             // seed % 997 stays within 0–996.
-            f.Wind = new Vec4(wind.X * shake * 0.8, wind.Z * shake * 0.8, seed % 997, age);
+            f.Wind = new Vec4(wind.X * windAge * 0.8, wind.Z * windAge * 0.8, seed % 997, age);
 
             // The smallest reach and height that keep every drawn point on
             // screen.
             var drawn = Math.Sqrt(f.Wind.X * f.Wind.X + f.Wind.Y * f.Wind.Y);
-            var center = crown > 0 ? (1.35 * rb + 4 * layer) * (1 + drift) + 1.2 * drift * 1.15 * (1.35 * rb + 4 * layer) : s.Rc;
-            var c0 = crown > 0 ? (1.15 + 0.9 * s.Steep) * (1.35 * rb + 4 * layer) : 0;
-            if (f.Jet.Z > 0) { center = Math.Max(center, s.Rj * (s.Deep > 0 ? 2.6 : 5) + 0.6 * drawn); c0 = Math.Max(c0, jetTop + s.Rj * 4); }
-            if (f.Spray.W > 0) { center = Math.Max(center, top * 0.75 + up * 2.3 + drawn); c0 = Math.Max(c0, f.Spray.Z + radial * 2.2); }
-            if (f.Haze.Y > 0) { center = Math.Max(center, radius * 2.2 + drawn); c0 = Math.Max(c0, f.Haze.Z * 3.2); }
-            if (f.Surge.W > 0) { center = Math.Max(center, r0 + aft * 2.4 + 0.6 * drawn); c0 = Math.Max(c0, width * 2.2); }
-            if (f.Foam.Z > 0) { center = Math.Max(center, tint * 1.6 + 0.3 * drawn); }
-            if (f.Dome.Z > 0) { center = Math.Max(center, f.Dome.X * 1.15); c0 = Math.Max(c0, f.Dome.Y * 1.15); }
-            f.Reach = center;
+            var reach = crown > 0 ? (1.35 * rb + 4 * layer) * (1 + drift) + 1.2 * drift * 1.15 * (1.35 * rb + 4 * layer) : s.Rc;
+            var height = crown > 0 ? (1.15 + 0.9 * s.Steep) * (1.35 * rb + 4 * layer) : 0;
+            if (f.Jet.Z > 0) { reach = Math.Max(reach, s.Rj * (s.Deep > 0 ? 2.6 : 5) + 0.6 * drawn); height = Math.Max(height, jetTop + s.Rj * 4); }
+            if (f.Spray.W > 0) { reach = Math.Max(reach, top * 0.75 + up * 2.3 + drawn); height = Math.Max(height, f.Spray.Z + radial * 2.2); }
+            if (f.Haze.Y > 0) { reach = Math.Max(reach, radius * 2.2 + drawn); height = Math.Max(height, f.Haze.Z * 3.2); }
+            if (f.Surge.W > 0) { reach = Math.Max(reach, r0 + aft * 2.4 + 0.6 * drawn); height = Math.Max(height, width * 2.2); }
+            if (f.Foam.Z > 0) { reach = Math.Max(reach, foam * 1.6 + 0.3 * drawn); }
+            if (f.Dome.Z > 0) { reach = Math.Max(reach, f.Dome.X * 1.15); height = Math.Max(height, f.Dome.Y * 1.15); }
+            f.Reach = reach;
             // Top never drops below 1.
-            f.Top = Math.Max(c0, 1);
+            f.Top = Math.Max(height, 1);
             return f;
         }
     }
