@@ -189,7 +189,6 @@ namespace VFXReconfigured
 		/// </summary>
 		private static float scattererStrength = 1f;
 		private static float scattererCheckedAt = -100f;
-		private static object scattererInstanceHolder;
 		private static Type scattererType;
 		private static CelestialBody scattererBody;
 

@@ -9,7 +9,7 @@ namespace GroundBlastFx.Rendering
 	/// Which start transients a frame begins or ends. Several may happen
 	/// on one frame.
 	/// </summary>
-	[System.FlagsAttribute]
+	[System.Flags]
 	enum PadFlowEvent
 	{
 		/// <summary>

@@ -21,7 +21,7 @@ namespace VolumetricExplosionFX.Core
     /// <summary>
     /// Powers of two up to 512, so any combination fits in an int; Fuel | Oxidizer is 3.
     /// </summary>
-    [System.FlagsAttribute]
+    [System.Flags]
     public enum ResourceKind
     {
         None = 0,

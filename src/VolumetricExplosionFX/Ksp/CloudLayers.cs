@@ -60,7 +60,7 @@ namespace VolumetricExplosionFX.Ksp
                 }
 
                 UnityEngine.Object[] objects = UnityEngine.Object.FindObjectsOfType(cloudsObject);
-                List<Vector2> plume = new List<Vector2>();
+                List<Vector2> usable = new List<Vector2>();
                 int tall = 0;
                 string seen = "";
                 for (int i = 0; i < objects.Length; i++)
@@ -68,22 +68,22 @@ namespace VolumetricExplosionFX.Ksp
                     // Cloud objects of other bodies share the scene and are skipped.
                     if (bodyField.GetValue(objects[i]) as string != body.bodyName) continue;
 
-                    object rv = layerField.GetValue(objects[i]);
-                    if (rv == null) continue;
+                    object layer = layerField.GetValue(objects[i]);
+                    if (layer == null) continue;
 
                     // EVE gives radii from the planet's centre, so subtracting the planet radius
                     // gives height above the surface: radii 602000 and 606000 on a 600000 m planet
                     // give 2000-6000 m.
-                    float planetR = (float)planet.GetValue(rv, null), lo = (float)inner.GetValue(rv, null) - planetR, hi = (float)outer.GetValue(rv, null) - planetR;
+                    float planetR = (float)planet.GetValue(layer, null), lo = (float)inner.GetValue(layer, null) - planetR, hi = (float)outer.GetValue(layer, null) - planetR;
                     // A layer is used only if it has a planet, a positive thickness of at most 20 km and a top no higher than 30 km.
-                    bool real = planetR > 0.0f && hi > lo && hi - lo <= 20000.0f && hi <= 30000.0f;
-                    if (real) plume.Add(new Vector2(lo, hi));
+                    bool used = planetR > 0.0f && hi > lo && hi - lo <= 20000.0f && hi <= 30000.0f;
+                    if (used) usable.Add(new Vector2(lo, hi));
                     else tall++;
                     // Lists every layer of this body, used or not.
                     seen += (seen.Length > 0 ? ", " : "") + lo.ToString("0") + "-" + hi.ToString("0") + " m";
                 }
 
-                List<Vector2> merged = Merge(plume);
+                List<Vector2> merged = Merge(usable);
                 Known = merged.Count > 0;
 
                 Vector4 lo4 = Vector4.zero, hi4 = Vector4.zero;
@@ -99,12 +99,12 @@ namespace VolumetricExplosionFX.Ksp
 
                 // Layers starting below 500 m are dropped before merging, so a low layer cannot
                 // pull a deck down: 0-2000 and 1500-4000 give the deck 1500-4000, not 0-4000.
-                List<Vector2> decksBelow = Merge(plume.FindAll(l => l.x >= 500.0f));
+                List<Vector2> decks = Merge(usable.FindAll(l => l.x >= 500.0f));
                 Vector4 deckLo = Vector4.zero, deckHi = Vector4.zero;
-                for (int i = 0; i < decksBelow.Count; i++)
+                for (int i = 0; i < decks.Count; i++)
                 {
-                    deckLo[i] = decksBelow[i].x;
-                    deckHi[i] = decksBelow[i].y;
+                    deckLo[i] = decks[i].x;
+                    deckHi[i] = decks[i].y;
                 }
                 DeckLo = deckLo;
                 DeckHi = deckHi;

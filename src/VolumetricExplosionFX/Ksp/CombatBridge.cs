@@ -25,7 +25,7 @@ namespace VolumetricExplosionFX.Ksp
         {
             public Vector3 Position;
             public Vector3 Velocity;
-            public VolumetricExplosionFX.Core.WarheadInfo Info;
+            public WarheadInfo Info;
             public string Weapon;     // weapon name, when BDArmory reports one
             public int Handle;
             public bool Hit;          // bullet impact rather than a blast
@@ -47,7 +47,7 @@ namespace VolumetricExplosionFX.Ksp
         bool paused;
 
         // Bullet-hit bookkeeping.
-        System.Type hitType;
+        Type hitType;
         FieldInfo caliberField;
         readonly List<FieldInfo> hitPools = new List<FieldInfo>();
         readonly Dictionary<int, int> hitSeen = new Dictionary<int, int>();      // instance -> scan frame
@@ -186,11 +186,11 @@ namespace VolumetricExplosionFX.Ksp
         internal void SetActive(bool drawing, bool hide)
         {
             paused = !drawing;
-            bool act = drawing && hide;
+            bool hiding = drawing && hide;
             // Restore only on the change from hiding to not hiding. Nothing is hidden otherwise,
             // so there is nothing to give back.
-            if (Hide && !act) RestoreAll();
-            Hide = act;
+            if (Hide && !hiding) RestoreAll();
+            Hide = hiding;
             // Queued from before the pause is stale. Drop it now rather than filling a renderer later
             // with decisions taken while the bridge was told to stand down.
             if (paused) found.Clear();
@@ -339,12 +339,12 @@ namespace VolumetricExplosionFX.Ksp
                     GameObject go = instances[i] as GameObject;
                     if (go == null || !go.activeInHierarchy) continue;
                     int id = go.GetInstanceID();
-                    int first;
+                    int last;
                     // An instance counts as a new hit only when it was not active at the previous
                     // scan. One that stays active across scans is marked each time and reported
                     // once. One that went inactive and came back has an older frame stored and is
                     // reported again.
-                    bool fresh = !hitSeen.TryGetValue(id, out first) || first != prev;
+                    bool fresh = !hitSeen.TryGetValue(id, out last) || last != prev;
                     // Marked before the pause check, so hits that were already showing during a
                     // pause are not reported as new on the first frame back.
                     hitSeen[id] = lastHitScan;

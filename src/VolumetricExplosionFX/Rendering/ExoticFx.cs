@@ -116,12 +116,12 @@ namespace VolumetricExplosionFX.Rendering
                 case ExoticKind.PulseUnits:
                 {
                     Exotic.PulseSchedule(units, seed, pulseTimes, pulseOffsets, out pulses);
-                    float o = (float)Exotic.PulseUnitBallRadius;
+                    float ball = (float)Exotic.PulseUnitBallRadius;
                     // pulses indexes the fixed arrays, so it must not exceed MaxGlows.
                     for (int i = 0; i < pulses; i++)
                         if (glows[i] != null)
                             glows[i].transform.localPosition = new Vector3(
-                                (float)pulseOffsets[i].X, (float)pulseOffsets[i].Y, (float)pulseOffsets[i].Z) * o;
+                                (float)pulseOffsets[i].X, (float)pulseOffsets[i].Y, (float)pulseOffsets[i].Z) * ball;
                     // The effect ends three seconds after the last scheduled pulse.
                     end = (float)pulseTimes[Mathf.Max(pulses - 1, 0)] + 3f;
                     break;

@@ -46,7 +46,7 @@ namespace VolumetricExplosionFX.Rendering
         private static readonly int TsEdgeId = Shader.PropertyToID("_TsEdge");
         private static readonly List<Lens> lenses = new List<Lens>();
         private static readonly List<Glow> glows = new List<Glow>();
-        private static int listFrame = -1, glowFrame = -1;
+        private static int lensFrame = -1, glowFrame = -1;
         private static readonly int GlowShapeId = Shader.PropertyToID("_ExGlow");
         private static readonly int EdgeId = Shader.PropertyToID("_ExEdge");
         private static readonly int CoreId = Shader.PropertyToID("_ExCore");
@@ -82,7 +82,7 @@ namespace VolumetricExplosionFX.Rendering
 
         internal static void Register(Lens lens)
         {
-            if (Time.frameCount != listFrame) { lenses.Clear(); listFrame = Time.frameCount; }
+            if (Time.frameCount != lensFrame) { lenses.Clear(); lensFrame = Time.frameCount; }
             lenses.Add(lens);
         }
 
@@ -94,12 +94,12 @@ namespace VolumetricExplosionFX.Rendering
         {
             if (cam == null || cam != CameraRig.Near)
                 return;
-            bool resolve = LensPass.Material != null && listFrame == Time.frameCount && lenses.Count > 0;
-            bool beacons = LensPass.GlowMaterial != null && glowFrame == Time.frameCount && glows.Count > 0;
-            bool shades = LensPass.TintMaterial != null && tintFrame == Time.frameCount && tints.Count > 0;
+            bool drawLenses = Material != null && lensFrame == Time.frameCount && lenses.Count > 0;
+            bool drawGlows = GlowMaterial != null && glowFrame == Time.frameCount && glows.Count > 0;
+            bool drawTints = TintMaterial != null && tintFrame == Time.frameCount && tints.Count > 0;
             // With nothing to draw, the buffer stays attached but empty, so the camera runs it at
             // no cost and it need not be re-added next frame.
-            if (!(resolve || beacons || shades))
+            if (!(drawLenses || drawGlows || drawTints))
             {
                 if (buffer != null)
                     buffer.Clear();
@@ -138,12 +138,12 @@ namespace VolumetricExplosionFX.Rendering
             buffer.Clear();
             // Tints and glows share one target and one set of matrices. The lens loop sets its
             // own, because each Blit changes the target.
-            if (beacons || shades)
+            if (drawGlows || drawTints)
             {
                 buffer.SetRenderTarget(BuiltinRenderTextureType.CameraTarget);
                 buffer.SetViewProjectionMatrices(cam.worldToCameraMatrix, cam.projectionMatrix);
             }
-            if (shades)
+            if (drawTints)
                 for (int i = 0; i < tints.Count; i++)
                 {
                     Tint t = tints[i];
@@ -159,7 +159,7 @@ namespace VolumetricExplosionFX.Rendering
                     buffer.DrawMesh(quad, Matrix4x4.identity, TintMaterial, 0, 1, block);
                 }
             // Drawn before the lenses, so the fields bend the glow as they bend the scene.
-            if (beacons)
+            if (drawGlows)
                 for (int i = 0; i < glows.Count; i++)
                 {
                     Glow g = glows[i];
@@ -169,12 +169,12 @@ namespace VolumetricExplosionFX.Rendering
                     block.SetColor(CoreId, g.Core);
                     buffer.DrawMesh(quad, Matrix4x4.Translate(g.Position), GlowMaterial, 0, 0, block);
                 }
-            if (!resolve)
+            if (!drawLenses)
                 return;
             // A width and height of -1 mean the camera's pixel size. The HDR format keeps values
             // above 1 through the copy.
             buffer.GetTemporaryRT(SrcId, -1, -1, 0, FilterMode.Bilinear, RenderTextureFormat.DefaultHDR);
-            var inv = cam.worldToCameraMatrix;
+            var view = cam.worldToCameraMatrix;
             var proj = cam.projectionMatrix;
             for (int i = 0; i < lenses.Count; i++)
             {
@@ -183,7 +183,7 @@ namespace VolumetricExplosionFX.Rendering
                 // earlier ones, and registration order changes the image.
                 buffer.Blit(BuiltinRenderTextureType.CameraTarget, SrcId);
                 buffer.SetRenderTarget(BuiltinRenderTextureType.CameraTarget);
-                buffer.SetViewProjectionMatrices(inv, proj);
+                buffer.SetViewProjectionMatrices(view, proj);
                 buffer.SetGlobalTexture(SrcId, SrcId);
                 block.Clear();
                 block.SetVector(LensId, lens.Shape);
@@ -207,9 +207,9 @@ namespace VolumetricExplosionFX.Rendering
             lenses.Clear();
             glows.Clear();
             tints.Clear();
-            LensPass.Material = null;
-            LensPass.GlowMaterial = null;
-            LensPass.TintMaterial = null;
+            Material = null;
+            GlowMaterial = null;
+            TintMaterial = null;
         }
     }
 }

@@ -261,12 +261,12 @@ namespace VolumetricExplosionFX.Rendering
                     current.SetGlobalVector(EyeUpId, EyeUp);
                     current.SetGlobalVector(PlanetRadiusId, new Vector4(PlanetRadius, 0f, 0f, 0f));
                     current.SetGlobalMatrix(FrustumId, frustum);
-                    float frontDepth = float.MaxValue;
+                    float nearestFront = float.MaxValue;
                     for (int index = 0; index < count; index++)
-                        if (fronts[index] && depths[index] < frontDepth) frontDepth = depths[index];
+                        if (fronts[index] && depths[index] < nearestFront) nearestFront = depths[index];
                     // Distance to the nearest front volume, or 0 when there is none.
                     current.SetGlobalFloat(FrontFallbackId,
-                        frontDepth < float.MaxValue ? Mathf.Sqrt(frontDepth) : 0f);
+                        nearestFront < float.MaxValue ? Mathf.Sqrt(nearestFront) : 0f);
                 }
             }
             if (current != null && after != null && count > 0)

@@ -236,8 +236,8 @@ namespace VolumetricExplosionFX.Rendering
 
             float level = (float)Residue.FireLevel(plan, age);
             float fr = (float)plan.FireRadius;
-            // Area is the fire's diameter. It serves as the length scale for flame and puff sizes.
-            float area = 2f * fr;
+            // The fire's diameter is the length scale for flame and puff sizes.
+            float diameter = 2f * fr;
 
             // Flame height runs from 55% of the plan's height at level 0 to 100% at level 1. A
             // level of 0.25 gives 77.5%.
@@ -255,7 +255,7 @@ namespace VolumetricExplosionFX.Rendering
                 while (flames >= 1f)
                 {
                     flames -= 1f;
-                    double flarea, flra;
+                    double flradius, flangle;
                     float flsize;
                     Vector3 flpos, dispersal;
                     Vector3 flvel;
@@ -267,20 +267,20 @@ namespace VolumetricExplosionFX.Rendering
                         double ha = rnd.Next() * Math.PI * 2;
                         double hr = Math.Sqrt(rnd.Next()) * fr * 0.75;
                         // Taller at the middle, lower toward the edge.
-                        float ahead = 1f - 0.4f * (float)((hr * hr) / Math.Max((double)(fr * fr), 1e-3));
-                        float hh = thisFlameH * (0.6f + 0.45f * (float)rnd.Next()) * ahead;
+                        float taper = 1f - 0.4f * (float)((hr * hr) / Math.Max(fr * fr, 1e-3));
+                        float hh = thisFlameH * (0.6f + 0.45f * (float)rnd.Next()) * taper;
                         var hpos = new Vector3((float)(Math.Cos(ha) * hr), floor, (float)(Math.Sin(ha) * hr));
                         var hvel = new Vector3(-hpos.x, 0f, -hpos.z) * 0.05f + drift * 0.1f;
                         SmokeParticles.Emit(tongues, hpos, hvel, hh, 1.6f + 1.2f * (float)rnd.Next(), Sheet(0.75f + 0.25f * level), 0f);
                     }
                     else
                     {
-                    flra = rnd.Next() * Math.PI * 2;
-                    flarea = Math.Sqrt(rnd.Next()) * fr * 0.85;
-                    float flheight = area * (0.5f + 0.35f * (float)rnd.Next()) * (0.55f + 0.45f * Mathf.Sqrt(level));
+                    flangle = rnd.Next() * Math.PI * 2;
+                    flradius = Math.Sqrt(rnd.Next()) * fr * 0.85;
+                    float flheight = diameter * (0.5f + 0.35f * (float)rnd.Next()) * (0.55f + 0.45f * Mathf.Sqrt(level));
                     flsize = 1.1f + 0.7f * (float)rnd.Next();
-                    flpos = new Vector3((float)(Math.Cos(flra) * flarea),
-                        floor + (Sheets && tongues != null ? thisFlameH * (0.2f + 0.25f * (float)rnd.Next()) : flheight * 0.2f), (float)(Math.Sin(flra) * flarea));
+                    flpos = new Vector3((float)(Math.Cos(flangle) * flradius),
+                        floor + (Sheets && tongues != null ? thisFlameH * (0.2f + 0.25f * (float)rnd.Next()) : flheight * 0.2f), (float)(Math.Sin(flangle) * flradius));
                     // Flames rise near-vertically with only a little lateral jitter. Motion
                     // is carried by a spawn velocity inward toward the heat source, NOT by
                     // a lateral bias that fans the crown into horizontal spokes.
@@ -309,7 +309,7 @@ namespace VolumetricExplosionFX.Rendering
                             thisFlameH / tLife * (0.6f + 0.5f * (float)rnd.Next()) * pulse * 0.55f,
                             (float)(rnd.Next() - 0.5) * 0.1f * flrise) + dispersal * 0.5f + drift * 0.2f;
                         SmokeParticles.Emit(tongues, tp + Vector3.up * flheight * 0.1f,
-                            tv, area * (0.28f + 0.22f * (float)rnd.Next()) * (0.6f + 0.4f * level), tLife,
+                            tv, diameter * (0.28f + 0.22f * (float)rnd.Next()) * (0.6f + 0.4f * level), tLife,
                             Tongue((float)rnd.Next(), 0.65f + 0.3f * level), (float)(rnd.Next() * 360.0));
                     }
                     }
@@ -359,7 +359,7 @@ namespace VolumetricExplosionFX.Rendering
                 smoke -= 1f;
                 double sa = rnd.Next() * Math.PI * 2;
                 double sr = Math.Sqrt(rnd.Next()) * fr * 0.5;
-                float size = area * (0.7f + 0.45f * (float)rnd.Next()) * sizeScale * (modern ? 0.65f + 0.35f * Mathf.Min(conserve, 1f) : 1f);
+                float size = diameter * (0.7f + 0.45f * (float)rnd.Next()) * sizeScale * (modern ? 0.65f + 0.35f * Mathf.Min(conserve, 1f) : 1f);
                 var pos = new Vector3((float)(Math.Cos(sa) * sr), floor + thisFlameH * (0.75f + 0.3f * (float)rnd.Next()), (float)(Math.Sin(sa) * sr)) + AlongStrip();
                 var vel = Vector3.up * ((float)plan.PlumeSpeed * riseScale * (0.7f + 0.5f * (float)rnd.Next()) + Updraft * (0.75f + 0.5f * (float)rnd.Next()))
                     + drift * driftScale;

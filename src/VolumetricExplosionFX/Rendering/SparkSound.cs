@@ -87,12 +87,11 @@ namespace VolumetricExplosionFX.Rendering
             if (spec == null || hiss == null)
                 return;
             // An age that stops advancing for two frames counts as frozen.
-            int dt = age > lastAge ? 0 : stillFrames + 1;
-            stillFrames = dt;
+            stillFrames = age > lastAge ? 0 : stillFrames + 1;
             lastAge = age;
-            bool still = FlightDriver.Pause || dt >= 2;
-            float dens = (float)Exotic.SparkLevel(spec, age);
-            if (dens <= 0.001f || still)
+            bool still = FlightDriver.Pause || stillFrames >= 2;
+            float level = (float)Exotic.SparkLevel(spec, age);
+            if (level <= 0.001f || still)
             {
                 if (loop.isPlaying)
                     loop.Stop();
@@ -106,9 +105,9 @@ namespace VolumetricExplosionFX.Rendering
                     loop.time = UnityEngine.Random.Range(0f, hiss.length * 0.9f);
                     loop.Play();
                 }
-                // Example: dens 0.5 gives 0.425 before the ship setting. The volume saturates from
-                // dens ≈ 1.18.
-                loop.volume = Mathf.Clamp01(0.85f * dens) * ShipVolume;
+                // Example: level 0.5 gives 0.425 before the ship setting. The volume saturates from
+                // level ≈ 1.18.
+                loop.volume = Mathf.Clamp01(0.85f * level) * ShipVolume;
             }
             // Jets that come due while frozen are not played.
             int due = Exotic.JetAt(spec, age);

@@ -100,15 +100,15 @@ namespace VolumetricExplosionFX.Rendering
                 renderer.enabled = false;
                 return;
             }
-            float mean, centre;
-            SplashProperties.Proxy(frame, out mean, out centre);
-            transform.localPosition = Vector3.up * (float)(sea + centre);
+            float scale, centre;
+            SplashProperties.Proxy(frame, out scale, out centre);
+            transform.localPosition = Vector3.up * (sea + centre);
             transform.localRotation = Quaternion.identity;
-            transform.localScale = Vector3.one * mean;
-            // mean × √3 is the diagonal of a cube with side mean.
-            Target = CameraRig.Pick(transform.position, mean * ((float)System.Math.Sqrt(3.0)));
+            transform.localScale = Vector3.one * scale;
+            // scale × √3 is the diagonal of a cube with side scale.
+            Target = CameraRig.Pick(transform.position, scale * (float)System.Math.Sqrt(3.0));
             float fraction;
-            Vector3 toSun = HeroVolume.SunDirection(transform.position + transform.up * (float)centre, body, out fraction);
+            Vector3 toSun = HeroVolume.SunDirection(transform.position + transform.up * centre, body, out fraction);
             Vector3 sunLocal = transform.InverseTransformDirection(toSun).normalized;
             float ambient = Mathf.Clamp(RenderSettings.ambientLight.grayscale, 0.12f, 0.6f);
             SplashProperties.Apply(block, frame, sunLocal, ambient, fraction, glow,
@@ -116,7 +116,7 @@ namespace VolumetricExplosionFX.Rendering
             // lossyScale includes parent scaling, so the two points span the world-space height
             // above and below the centre.
             float thickness = transform.lossyScale.y;
-            VFXReconfigured.AerialPerspective.Apply(block, transform.position - transform.up * thickness, transform.position + transform.up * thickness);
+            AerialPerspective.Apply(block, transform.position - transform.up * thickness, transform.position + transform.up * thickness);
             renderer.SetPropertyBlock(block);
         }
 

@@ -54,6 +54,6 @@ namespace VolumetricExplosionFX.Rendering
     internal sealed class UiPage
     {
         internal string Title;
-        internal readonly System.Collections.Generic.List<UiRow> Rows = new System.Collections.Generic.List<UiRow>();
+        internal readonly List<UiRow> Rows = new List<UiRow>();
     }
 }
