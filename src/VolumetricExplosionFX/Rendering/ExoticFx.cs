@@ -186,8 +186,8 @@ namespace VolumetricExplosionFX.Rendering
             {
                 case ExoticKind.Antimatter:
                 {
-                    float ag = (float)Exotic.AntimatterGlowScale(air);
-                    float radius = fireball * ag;
+                    float glowScale = (float)Exotic.AntimatterGlowScale(air);
+                    float radius = fireball * glowScale;
                     // Full flash in vacuum; in air it is muted with the square root of the density.
                     float flash = air < 0.01f
                         ? 1f
@@ -197,9 +197,9 @@ namespace VolumetricExplosionFX.Rendering
                     float power = (float)Exotic.AntimatterGlow(age) * flash;
                     if (pink)
                     {
-                        // The core share shrinks as the glow grows. For ag 2 it is 0.3; for ag 20
-                        // it would be 0.03, so it is held at 0.05.
-                        Set(0, radius, power, Mathf.Clamp(0.6f / ag, 0.05f, 0.5f),
+                        // The core share shrinks as the glow grows. For glowScale 2 it is 0.3; for
+                        // glowScale 20 it would be 0.03, so it is held at 0.05.
+                        Set(0, radius, power, Mathf.Clamp(0.6f / glowScale, 0.05f, 0.5f),
                             new Color(1f, 0.3f, 0.75f), new Color(1f, 0.85f, 0.95f));
                         LightBoost = power * 8f;
                         LightColour = new Color(1f, 0.55f, 0.85f);
@@ -207,7 +207,7 @@ namespace VolumetricExplosionFX.Rendering
                     else
                     {
                         // X-ray look: violet edge, near white core.
-                        Set(0, radius, power, Mathf.Clamp(0.6f / ag, 0.05f, 0.5f),
+                        Set(0, radius, power, Mathf.Clamp(0.6f / glowScale, 0.05f, 0.5f),
                             new Color(0.45f, 0.38f, 1f), new Color(0.95f, 0.92f, 1f));
                         LightBoost = power * 8f;
                         LightColour = new Color(0.72f, 0.62f, 1f);
@@ -229,15 +229,15 @@ namespace VolumetricExplosionFX.Rendering
                         float baseR = (float)st.Radius;
                         // The Einstein value is taken relative to 0.4 of the radius. An Einstein
                         // value equal to 0.4 times the radius gives 1.
-                        float nE = (float)(st.Einstein / (0.4 * st.Radius));
+                        float einstein = (float)(st.Einstein / (0.4 * st.Radius));
                         // The lens region always reaches at least 5% past the base radius and
                         // covers the ring. For baseR 10 and ring radius 12 this gives max(10.5,
                         // 18) = 18.
-                        float reg = Mathf.Max(baseR * 1.05f, (float)st.RingRadius + 0.6f * baseR);
+                        float region = Mathf.Max(baseR * 1.05f, (float)st.RingRadius + 0.6f * baseR);
                         LensPass.Register(new LensPass.Lens {
                             Position = root.position,
-                            Shape = new Vector4(reg, baseR, (float)st.Einstein, (float)st.Core),
-                            Ring = new Vector4((float)st.RingRadius, (float)st.RingAmp, nE, nE)
+                            Shape = new Vector4(region, baseR, (float)st.Einstein, (float)st.Core),
+                            Ring = new Vector4((float)st.RingRadius, (float)st.RingAmp, einstein, einstein)
                         });
                     }
                     break;

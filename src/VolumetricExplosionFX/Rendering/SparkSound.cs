@@ -139,40 +139,40 @@ namespace VolumetricExplosionFX.Rendering
                 var rnd = new System.Random(1234);
                 int N = 88200, xf = 2205;
                 var s = new float[N + xf];
-                float px = 0f, pux = 0f, grain = 0f, gg = 0f;
+                float prev = 0f, high = 0f, grain = 0f, grainGain = 0f;
                 for (int i = 0; i < s.Length; i++)
                 {
                     float n = (float)(rnd.NextDouble() * 2 - 1);
                     // This is a leaky one-pole high-pass: the sample-to-sample difference, damped
                     // by 0.92.
-                    pux = 0.92f * (pux + n - px);
-                    px = n;
+                    high = 0.92f * (high + n - prev);
+                    prev = n;
                     // The gust gain stays between 0.5 and 1, built from 7 Hz and 2.3 Hz sines.
                     float gust = 0.75f + 0.25f * Mathf.Sin(i * 2 * Mathf.PI * 7f / Rate) * Mathf.Sin(i * 2 * Mathf.PI * 2.3f / Rate);
                     // On average there are 70 grain onsets per second.
                     if (rnd.NextDouble() < 70.0 / Rate)
                     {
-                        gg = (float)(0.4 + 0.6 * rnd.NextDouble());
+                        grainGain = (float)(0.4 + 0.6 * rnd.NextDouble());
                         if (rnd.NextDouble() < 0.12)
-                            gg *= 2.2f;          // occasional louder grain
+                            grainGain *= 2.2f;          // occasional louder grain
                     }
-                    gg *= 0.9975f;               // decay to silence between grains (~9 ms)
-                    grain = gg * (float)(rnd.NextDouble() * 2 - 1);
-                    s[i] = 0.32f * pux * gust + 0.5f * grain;
+                    grainGain *= 0.9975f;               // decay to silence between grains (~9 ms)
+                    grain = grainGain * (float)(rnd.NextDouble() * 2 - 1);
+                    s[i] = 0.32f * high * gust + 0.5f * grain;
                 }
-                var o = new float[N];
+                var clip = new float[N];
                 for (int i = 0; i < N; i++)
-                    o[i] = s[i];
-                // o[0] blends from s[N], which follows s[N-1], so the wrap from the clip's last
+                    clip[i] = s[i];
+                // clip[0] blends from s[N], which follows s[N-1], so the wrap from the clip's last
                 // sample to its first is continuous.
                 for (int i = 0; i < xf; i++)
                 {
                     float x = (float)i / xf;
-                    o[i] = s[N + i] * (1 - x) + s[i] * x;
+                    clip[i] = s[N + i] * (1 - x) + s[i] * x;
                 }
-                Normalise(o, 0.8f);
+                Normalise(clip, 0.8f);
                 hiss = AudioClip.Create("VFXR spark hiss", N, 1, Rate, false);
-                hiss.SetData(o, 0);
+                hiss.SetData(clip, 0);
 
                 // One-shot: 250 ms of lowpassed noise decaying over 60 ms, plus a 4 ms click.
                 int M = 11025;
